@@ -5,10 +5,14 @@ import socket
 import stat
 import subprocess
 import sys
+import threading
+from http.server import ThreadingHTTPServer
 
 import pytest
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
+sys.path.insert(0, os.path.join(ROOT, "stubs"))
+import transmission_server as stand_in  # noqa: E402
 BUILD = os.path.join(ROOT, "src", "FileTransmission", "FileTransmission", "bin", "Debug", "net48")
 CONFIG = """<?xml version="1.0" encoding="utf-8" ?>
 <configuration>
@@ -129,6 +133,40 @@ def test_download_with_site_number_checks_archive_and_local_copy(office):
     assert not (folder / "temp").exists()
 
 
+class FailingServer(stand_in.Handler):
+    """The stand-in, but answering 500 to every OBEC file list and to every download."""
+
+    def do_GET(self):
+        if "requestType=OBEC&" in self.path:
+            return self.answer(500, {"Message": "An error has occurred."})
+        stand_in.Handler.do_GET(self)
+
+    def do_POST(self):
+        if self.path != stand_in.DOWNLOAD:
+            return stand_in.Handler.do_POST(self)
+        self.server.requested.append(self.body().decode())
+        self.answer(500, {"Message": "An error has occurred."})
+
+
+def test_download_error_status_saves_nothing(office):
+    office.stub.terminate()
+    office.stub.wait()
+    server = ThreadingHTTPServer(("127.0.0.1", office.port), FailingServer)
+    server.folder, server.user, server.password = str(office.server), "office", "secret"
+    server.tokens, server.requested = set(), []
+    threading.Thread(target=server.serve_forever, daemon=True).start()
+    outbox = office.server / "outbox" / "456" / "123"
+    moh = office.write("MOH/moh.txt", "moh", under=outbox)
+    office.write("OBEC/obec.txt", "obec", under=outbox)
+    office.run()
+    server.shutdown()
+    server.server_close()
+    assert server.requested == ["outbox/456/123/MOH/moh.txt"]
+    assert not (office.data / "drs" / "123" / "in" / "moh" / "moh.txt").exists() and moh.exists()
+    assert "Unable to Download" in office.log()
+    assert "500" in "".join(p.read_text() for p in office.data.glob("Log/*/download/MOH.txt"))
+
+
 def test_wrong_password_logs_and_sends_nothing(office):
     office.write("drs/123/out/moh/m.txt", "moh")
     office.run(password="wrong")
@@ -140,6 +178,7 @@ def test_readdbf_runs_before_transfer(office):
     script = office.write("readdbf.sh", '#!/bin/sh\necho "$@" > "%s/args"\nprintf "0-456\\n123\\n777\\n" > "%s/hero.cfg"\n'
                           % (office.data, office.data))
     script.chmod(0o755)
+    (office.data / "hero.cfg").unlink()
     office.write("drs/777/out/moh/m.txt", "from 777")
     office.run(readdbf=str(script))
     assert (office.data / "args").read_text().strip() == "-v -s -a"

@@ -29,7 +29,7 @@ namespace FileTransmission
 
 
 
-        private static readonly string OfficeNumb = File.ReadLines(heroConfig).First().Split('-')[1];
+        private static string OfficeNumb => File.ReadLines(heroConfig).First().Split('-')[1];
 
         private static void Main(string[] args)
         {
@@ -180,6 +180,7 @@ namespace FileTransmission
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     WriteToLog(docNum, "download", requestType, "failed to download file(s) for doc/grpNumb: " + docNum + " at Office number: " + OfficeNumb + Environment.NewLine + r + Environment.NewLine);
+                    return "";
                 }
                 return r;
             }
@@ -418,7 +419,9 @@ namespace FileTransmission
                 var response = await client.PostAsync(requestPath, fileString);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)//if file downloaded failed then log the message from server
                 {
+                    CreateDirectory(Log + "//");
                     PrependText(Log + "//unknownError.txt", DateTime.Now.ToString("h:mm:ss tt") + "Unable to Download: " + response.RequestMessage + Environment.NewLine);
+                    response.EnsureSuccessStatusCode();
                 }
                 var r = await response.Content.ReadAsByteArrayAsync();
                 return r;
