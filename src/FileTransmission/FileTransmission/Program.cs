@@ -112,7 +112,6 @@ namespace FileTransmission
                 {
                     proc.Start();
                     proc.WaitForExit();
-                    int exitCode = proc.ExitCode;
                 }
                 proc.Close();
             }
@@ -423,8 +422,7 @@ namespace FileTransmission
                     PrependText(Log + "//unknownError.txt", DateTime.Now.ToString("h:mm:ss tt") + "Unable to Download: " + response.RequestMessage + Environment.NewLine);
                     response.EnsureSuccessStatusCode();
                 }
-                var r = await response.Content.ReadAsByteArrayAsync();
-                return r;
+                return await response.Content.ReadAsByteArrayAsync();
             }
         }
 
@@ -434,7 +432,7 @@ namespace FileTransmission
             {
                 client.BaseAddress = new Uri(server);
                 HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get, apiDownloadPath + "Send" + "?fileName=" + fileName);
-                var result = client.SendAsync(message).GetAwaiter().GetResult();
+                client.SendAsync(message).GetAwaiter().GetResult();
             }
         }
 
