@@ -174,14 +174,14 @@ namespace FileTransmission
             {
                 client.BaseAddress = new Uri(server);
                 var response = client.GetAsync(apiDownloadPath + "Get" + "?docNumb=" + docNum + "&requestType=" + requestType + "&officeNumber=" + OfficeNumb).GetAwaiter().GetResult();
-                var r = await response.Content.ReadAsStringAsync();
+                var responseString = await response.Content.ReadAsStringAsync();
 
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    WriteToLog(docNum, "download", requestType, "failed to download file(s) for doc/grpNumb: " + docNum + " at Office number: " + OfficeNumb + Environment.NewLine + r + Environment.NewLine);
+                    WriteToLog(docNum, "download", requestType, "failed to download file(s) for doc/grpNumb: " + docNum + " at Office number: " + OfficeNumb + Environment.NewLine + responseString + Environment.NewLine);
                     return "";
                 }
-                return r;
+                return responseString;
             }
         }
         private static void DownloadFiles(string docNumb, string requestType, string token)
