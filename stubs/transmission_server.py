@@ -113,6 +113,12 @@ class Handler(BaseHTTPRequestHandler):
             self.answer(404)
 
 
+def make_server(port, folder, username, password, handler=Handler):
+    server = ThreadingHTTPServer(("127.0.0.1", port), handler)
+    server.folder, server.user, server.password, server.tokens = folder, username, password, set()
+    return server
+
+
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("port", type=int)
@@ -120,8 +126,7 @@ def main():
     parser.add_argument("username")
     parser.add_argument("password")
     args = parser.parse_args()
-    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.folder, server.user, server.password, server.tokens = args.folder, args.username, args.password, set()
+    server = make_server(args.port, args.folder, args.username, args.password)
     print("Transmission stand-in serving on http://127.0.0.1:%d" % args.port, flush=True)
     server.serve_forever()
 

@@ -6,7 +6,6 @@ import stat
 import subprocess
 import sys
 import threading
-from http.server import ThreadingHTTPServer
 
 import pytest
 
@@ -73,8 +72,8 @@ class Office:
         subprocess.run(["mono", str(app / "FileTransmission.exe")], cwd=str(self.root), env=env,
                        stdin=subprocess.DEVNULL, stdout=subprocess.DEVNULL, check=True, timeout=120)
 
-    def log(self):
-        return "".join(p.read_text() for p in self.data.glob("Log/*/unknownError.txt"))
+    def log(self, name="unknownError.txt"):
+        return "".join(p.read_text() for p in self.data.glob("Log/*/" + name))
 
 
 @pytest.fixture
@@ -151,9 +150,8 @@ class FailingServer(stand_in.Handler):
 def test_download_error_status_saves_nothing(office):
     office.stub.terminate()
     office.stub.wait()
-    server = ThreadingHTTPServer(("127.0.0.1", office.port), FailingServer)
-    server.folder, server.user, server.password = str(office.server), "office", "secret"
-    server.tokens, server.requested = set(), []
+    server = stand_in.make_server(office.port, str(office.server), "office", "secret", FailingServer)
+    server.requested = []
     threading.Thread(target=server.serve_forever, daemon=True).start()
     outbox = office.server / "outbox" / "456" / "123"
     moh = office.write("MOH/moh.txt", "moh", under=outbox)
@@ -164,7 +162,7 @@ def test_download_error_status_saves_nothing(office):
     assert server.requested == ["outbox/456/123/MOH/moh.txt"]
     assert not (office.data / "drs" / "123" / "in" / "moh" / "moh.txt").exists() and moh.exists()
     assert "Unable to Download" in office.log()
-    assert "500" in "".join(p.read_text() for p in office.data.glob("Log/*/download/MOH.txt"))
+    assert "500" in office.log("download/MOH.txt")
 
 
 def test_wrong_password_logs_and_sends_nothing(office):
